@@ -390,8 +390,8 @@ namespace Straightener {
                         p2.Y = this.line2.Y2;
                         p3.X = this.line1.X1;
                         p3.Y = this.line1.Y1;
-                        p4.X = this.line3.X1;
-                        p4.Y = this.line3.Y1;
+                        p4.X = this.line3.X2;
+                        p4.Y = this.line3.Y2;
                     } else {
                         p1.X = this.line2.X2;
                         p1.Y = this.line2.Y2;
