@@ -526,7 +526,7 @@ namespace Straightener {
                 return;
             }
 
-            Line prog;
+            Line gridLine;
             double x, y, sx, sy;
             double offX = this.offsetX / this.pixscale;
             double offY = -this.offsetY / this.pixscale;
@@ -534,38 +534,38 @@ namespace Straightener {
             sy = (co * offX - cy * offY) / ((ca * cc - this.zoom * co) * offX + (cy * this.zoom - cb * cc) * offY + cb * co - ca * cy);
             try {
                 for (int c = 0; c < 21; c++) {
-                    prog = new Line();
+                    gridLine = new Line();
                     x = (double)(c - 10) / 10.0 + sx;
                     y = -1.0 + sy;
-                    prog.X1 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
-                    prog.Y1 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.X1 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.Y1 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
                     y = 1.0 + sy;
-                    prog.X2 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
-                    prog.Y2 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
-                    prog.X1 = prog.X1 * this.pixscale + this.originX;
-                    prog.X2 = prog.X2 * this.pixscale + this.originX;
-                    prog.Y1 = this.originY - prog.Y1 * this.pixscale;
-                    prog.Y2 = this.originY - prog.Y2 * this.pixscale;
-                    prog.Stroke = Brushes.LightGreen;
-                    this.MyCanvas.Children.Add(prog);
-                    this.gridLines.Add(prog);
+                    gridLine.X2 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.Y2 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.X1 = gridLine.X1 * this.pixscale + this.originX;
+                    gridLine.X2 = gridLine.X2 * this.pixscale + this.originX;
+                    gridLine.Y1 = this.originY - gridLine.Y1 * this.pixscale;
+                    gridLine.Y2 = this.originY - gridLine.Y2 * this.pixscale;
+                    gridLine.Stroke = Brushes.LightGreen;
+                    this.MyCanvas.Children.Add(gridLine);
+                    this.gridLines.Add(gridLine);
                 }
                 for (int c = 0; c < 21; c++) {
-                    prog = new Line();
+                    gridLine = new Line();
                     y = (double)(c - 10) / 10.0 + sy;
                     x = -1.0 + sx;
-                    prog.X1 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
-                    prog.Y1 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.X1 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.Y1 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
                     x = 1.0 + sx;
-                    prog.X2 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
-                    prog.Y2 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
-                    prog.X1 = prog.X1 * this.pixscale + this.originX;
-                    prog.X2 = prog.X2 * this.pixscale + this.originX;
-                    prog.Y1 = this.originY - prog.Y1 * this.pixscale;
-                    prog.Y2 = this.originY - prog.Y2 * this.pixscale;
-                    prog.Stroke = Brushes.LightGreen;
-                    this.MyCanvas.Children.Add(prog);
-                    this.gridLines.Add(prog);
+                    gridLine.X2 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.Y2 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.X1 = gridLine.X1 * this.pixscale + this.originX;
+                    gridLine.X2 = gridLine.X2 * this.pixscale + this.originX;
+                    gridLine.Y1 = this.originY - gridLine.Y1 * this.pixscale;
+                    gridLine.Y2 = this.originY - gridLine.Y2 * this.pixscale;
+                    gridLine.Stroke = Brushes.LightGreen;
+                    this.MyCanvas.Children.Add(gridLine);
+                    this.gridLines.Add(gridLine);
                 }
                 double modX, modY;
                 if (this.aspectRatio > 0) {
@@ -576,40 +576,40 @@ namespace Straightener {
                     modY = 1 + this.aspectRatio;
                 }
                 for (int sign = -1; sign < 2; sign += 2) {
-                    prog = new Line();
+                    gridLine = new Line();
                     x = sign * modX + sx;
                     y = -modY + sy;
-                    prog.X1 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
-                    prog.Y1 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.X1 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.Y1 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
                     y = modY + sy;
-                    prog.X2 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
-                    prog.Y2 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
-                    prog.X1 = prog.X1 * this.pixscale + this.originX;
-                    prog.X2 = prog.X2 * this.pixscale + this.originX;
-                    prog.Y1 = this.originY - prog.Y1 * this.pixscale;
-                    prog.Y2 = this.originY - prog.Y2 * this.pixscale;
-                    prog.Stroke = Brushes.Green;
-                    prog.StrokeThickness = 2;
-                    this.MyCanvas.Children.Add(prog);
-                    this.gridLines.Add(prog);
+                    gridLine.X2 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.Y2 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.X1 = gridLine.X1 * this.pixscale + this.originX;
+                    gridLine.X2 = gridLine.X2 * this.pixscale + this.originX;
+                    gridLine.Y1 = this.originY - gridLine.Y1 * this.pixscale;
+                    gridLine.Y2 = this.originY - gridLine.Y2 * this.pixscale;
+                    gridLine.Stroke = Brushes.Green;
+                    gridLine.StrokeThickness = 2;
+                    this.MyCanvas.Children.Add(gridLine);
+                    this.gridLines.Add(gridLine);
                 }
                 for (int sign = -1; sign < 2; sign += 2) {
-                    prog = new Line();
+                    gridLine = new Line();
                     x = -modX + sx;
                     y = sign * modY + sy;
-                    prog.X1 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
-                    prog.Y1 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.X1 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.Y1 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
                     x = modX + sx;
-                    prog.X2 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
-                    prog.Y2 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
-                    prog.X1 = prog.X1 * this.pixscale + this.originX;
-                    prog.X2 = prog.X2 * this.pixscale + this.originX;
-                    prog.Y1 = this.originY - prog.Y1 * this.pixscale;
-                    prog.Y2 = this.originY - prog.Y2 * this.pixscale;
-                    prog.Stroke = Brushes.Green;
-                    prog.StrokeThickness = 2;
-                    this.MyCanvas.Children.Add(prog);
-                    this.gridLines.Add(prog);
+                    gridLine.X2 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.Y2 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
+                    gridLine.X1 = gridLine.X1 * this.pixscale + this.originX;
+                    gridLine.X2 = gridLine.X2 * this.pixscale + this.originX;
+                    gridLine.Y1 = this.originY - gridLine.Y1 * this.pixscale;
+                    gridLine.Y2 = this.originY - gridLine.Y2 * this.pixscale;
+                    gridLine.Stroke = Brushes.Green;
+                    gridLine.StrokeThickness = 2;
+                    this.MyCanvas.Children.Add(gridLine);
+                    this.gridLines.Add(gridLine);
                 }
             }
             catch (Exception) {
