@@ -171,7 +171,7 @@ namespace Straightener {
             }
         }
 
-        private void straightenButton_Click(object sender, RoutedEventArgs g) {
+        private void straightenButton_Click(object sender, RoutedEventArgs e) {
             BitmapSource src = this.originalImage;
             if (this.originalImage.Format != PixelFormats.Rgb24) {
                 src = new FormatConvertedBitmap(this.originalImage, PixelFormats.Rgb24, null, 0);
