@@ -255,8 +255,8 @@ namespace Straightener {
             var destPixels = new byte[widthP * 3 * heightP];
             for (int xc = 0; xc < widthP; xc++) {
                 for (int yc = 0; yc < heightP; yc++) {
-                    x = ((double)xc / width * 2 - 1) * modX + sx;
-                    y = ((double)yc / height * 2 - 1) * modY + sy;
+                    x = (xc / width * 2 - 1) * modX + sx;
+                    y = (yc / height * 2 - 1) * modY + sy;
 
                     double xp, yp;
                     xp = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
@@ -535,7 +535,7 @@ namespace Straightener {
             try {
                 for (int c = 0; c < 21; c++) {
                     gridLine = new Line();
-                    x = (double)(c - 10) / 10.0 + sx;
+                    x = (c - 10) / 10.0 + sx;
                     y = -1.0 + sy;
                     gridLine.X1 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
                     gridLine.Y1 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
@@ -552,7 +552,7 @@ namespace Straightener {
                 }
                 for (int c = 0; c < 21; c++) {
                     gridLine = new Line();
-                    y = (double)(c - 10) / 10.0 + sy;
+                    y = (c - 10) / 10.0 + sy;
                     x = -1.0 + sx;
                     gridLine.X1 = (cy * x + cb * y) / (cc * x + this.zoom * y + 1);
                     gridLine.Y1 = (co * x + ca * y) / (cc * x + this.zoom * y + 1);
